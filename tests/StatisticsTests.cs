@@ -23,15 +23,16 @@ namespace Tests {
 			return File.ReadAllLines(path);
 		}
 
-		static string NewPath() {
-			return System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
+		static string LogToNewFile() {
+			string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");
+			Statistics.Instance.Path = path;
+			return path;
 		}
 
 		[Fact]
 		public void Log_WritesSessionTicksKeyValue_AndMarker() {
 			Statistics stats = Statistics.Instance;
-			string path = NewPath();
-			stats.Path = path;
+			string path = LogToNewFile();
 			stats.Session = "abc";
 			stats.Log("key", 42);
 			stats.Marker = "here";
@@ -51,8 +52,7 @@ namespace Tests {
 		[Fact]
 		public void LoggingOff_WritesNothing_AndEmptyPathTurnsItOff() {
 			Statistics stats = Statistics.Instance;
-			string path = NewPath();
-			stats.Path = path;
+			string path = LogToNewFile();
 			stats.Enabled = false;
 			stats.Log("off", 1);
 			stats.Enabled = true;
@@ -67,8 +67,7 @@ namespace Tests {
 		[Fact]
 		public void TimeTo_WritesSinceLine_AndCountsSample() {
 			Statistics stats = Statistics.Instance;
-			string path = NewPath();
-			stats.Path = path;
+			string path = LogToNewFile();
 			stats.TimeFrom = "request";
 			stats.TimeTo = "reply";
 			Assert.Equal(-1, stats.Average);
@@ -88,7 +87,7 @@ namespace Tests {
 		[Fact]
 		public void Average_StartsOver_OnSamplesZeroOrNewEndpoint() {
 			Statistics stats = Statistics.Instance;
-			stats.Path = NewPath();
+			LogToNewFile();
 			stats.TimeFrom = "a";
 			stats.TimeTo = "b";
 			stats.Log("a", 1);
