@@ -98,8 +98,8 @@ namespace Torrimex.Toolkit.Stats
               _Val.Remove(last);
             }
           }
+          _W.Flush();
         }
-        _W.Flush();
       }
     }
 

@@ -50,18 +50,19 @@ namespace Torrimex.Toolkit.Stats {
 		/// </summary>
 		private Statistics() {
 			_W = File.AppendText(_Path);
+			_W.AutoFlush = true;
 			NewSession();
 			SettingsManager.Instance.Register(this);
 		}
 
 		public void Log(string key, object val) {
-			if (_Enabled && _W != null) {
-				long t = DateTime.Now.Ticks;
-				lock (_Sync) {
+			lock (_Sync) {
+				if (_Enabled && _W != null) {
+					long t = DateTime.Now.Ticks;
 					_W.WriteLine(_Session + '|' + t + '|' + key + '|' + val);
 					if (key == _From) {
 						_Time = t;
-					} else if (key == _To) {
+					} else if (key == _To && _Time != 0) {
 						long d = t - _Time;
 						// Ticks are 100 ns, so 10000 ticks make one millisecond; 25,000 ticks
 						// round to 3 ms.
@@ -82,8 +83,10 @@ namespace Torrimex.Toolkit.Stats {
 			get { return _Enabled; }
 			set {
 				_Enabled = value; 
-				if (!_Enabled && _W != null) {
-					_W.Flush();
+				lock (_Sync) {
+					if (!_Enabled && _W != null) {
+						_W.Flush();
+					}
 				}
 			}
 		}
@@ -112,6 +115,7 @@ namespace Torrimex.Toolkit.Stats {
 			set {
 				lock (_Sync) {
 					_From = value;
+					_Time = 0;
 					// Changing either endpoint makes earlier samples incomparable, so the running
 					// average starts over.
 					ResetAverage();
@@ -138,15 +142,18 @@ namespace Torrimex.Toolkit.Stats {
 			set {
 				// Logging stays off while the writer is swapped, and an empty path leaves it off
 				// with no file open.
-				_Enabled = false;
-				_Path = value;
-				if (_W != null) {
-					_W.Close();
-					_W = null;
-				}
-				if (_Path != "") {
-					_W = File.AppendText(_Path);
-					_Enabled = true;
+				lock (_Sync) {
+					_Enabled = false;
+					_Path = value;
+					if (_W != null) {
+						_W.Close();
+						_W = null;
+					}
+					if (_Path != "") {
+						_W = File.AppendText(_Path);
+						_W.AutoFlush = true;
+						_Enabled = true;
+					}
 				}
 			}
 		}

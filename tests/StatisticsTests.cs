@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Torrimex.Toolkit.Stats;
 using Xunit;
 
@@ -16,11 +17,6 @@ namespace Tests {
 			// The test host does not load this assembly's .config by itself; CPStatistics reads it
 			// once, when first touched.
 			AppDomain.CurrentDomain.SetData("APP_CONFIG_FILE", typeof(StatisticsTests).Assembly.Location + ".config");
-		}
-
-		static string[] Lines(string path) {
-			Statistics.Instance.Enabled = false;
-			return File.ReadAllLines(path);
 		}
 
 		static string LogToNewFile() {
@@ -38,7 +34,7 @@ namespace Tests {
 			stats.Marker = "here";
 			stats.NewSession();
 			stats.Log("next", 1);
-			string[] lines = Lines(path);
+			string[] lines = LinesAfter(path, 0);
 
 			Assert.Equal(3, lines.Length);
 			string[] first = lines[0].Split('|');
@@ -62,6 +58,11 @@ namespace Tests {
 
 			Assert.False(stats.Enabled);
 			Assert.Equal(new[] { "on" }, File.ReadAllLines(path).Select(l => l.Split('|')[2]));
+
+			// A path change while another thread logs must not close the writer under it.
+			Task logging = Task.Run(() => { for (int i = 0; i < 50000; i++) stats.Log("race", i); });
+			while (!logging.IsCompleted) stats.Path = path;
+			logging.Wait();
 		}
 
 		[Fact]
@@ -71,13 +72,14 @@ namespace Tests {
 			stats.TimeFrom = "request";
 			stats.TimeTo = "reply";
 			Assert.Equal(-1, stats.Average);
+			stats.Log("reply", 0);
 			stats.Log("request", 1);
 			Thread.Sleep(30);
 			stats.Log("reply", 1);
-			string[] lines = Lines(path);
+			string[] lines = LinesAfter(path, 0);
 
-			Assert.Equal(3, lines.Length);
-			string[] since = lines[2].Split('|');
+			Assert.Equal(4, lines.Length);
+			string[] since = lines[3].Split('|');
 			Assert.Equal("  since:request", since[2]);
 			Assert.InRange(long.Parse(since[3]), 30, 10000);
 			Assert.Equal(1, stats.Samples);
@@ -105,8 +107,8 @@ namespace Tests {
 			stats.Path = "";
 		}
 
-		static string[] ChannelLinesAfter(long length) {
-			using (FileStream s = new FileStream("ChannelStats.txt", FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
+		static string[] LinesAfter(string path, long length) {
+			using (FileStream s = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
 				s.Seek(length, SeekOrigin.Begin);
 				return new StreamReader(s).ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
 			}
@@ -119,7 +121,7 @@ namespace Tests {
 			cp.Log("ChannelValueAltered", "job3");
 			Thread.Sleep(20);
 			cp.Log("ChannelChangedEventArgsReceived", "job3");
-			string[] lines = ChannelLinesAfter(length);
+			string[] lines = LinesAfter("ChannelStats.txt", length);
 
 			Assert.Single(lines);
 			string[] fields = lines[0].Split('|');
@@ -138,11 +140,17 @@ namespace Tests {
 			cp.Log("ChannelChangedEventArgsReceived", "twice");
 			cp.Log("ChannelChangedEventArgsReceived", "twice");
 			cp.Log("ChannelChangedEventArgsReceived", "twice");
-			string[] lines = ChannelLinesAfter(length);
+			string[] lines = LinesAfter("ChannelStats.txt", length);
 
 			Assert.Equal(2, lines.Length);
 			Assert.InRange(long.Parse(lines[0].Split('|')[3]), 500000, 100000000);
 			Assert.InRange(long.Parse(lines[1].Split('|')[3]), 0, 499999);
+
+			// Two threads logging at once must each write whole lines.
+			length = new FileInfo("ChannelStats.txt").Length;
+			Action pairs = () => { for (int i = 0; i < 2000; i++) { cp.Log("ChannelValueAltered", i); cp.Log("ChannelChangedEventArgsReceived", i); } };
+			Task.WaitAll(Task.Run(pairs), Task.Run(pairs));
+			Assert.All(LinesAfter("ChannelStats.txt", length), l => Assert.Matches(@"^\w{3}\|\d+\|  since:\|\d+$", l));
 		}
 	}
 }
