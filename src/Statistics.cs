@@ -163,7 +163,7 @@ namespace Torrimex.Toolkit.Stats {
 		public int Average {
 			// Returns -1 when there are no samples, so the caller can tell that apart from a real
 			// zero-millisecond average.
-			get { if (_N == 0) return -1; return Convert.ToInt32((double)_Sum / (double)_N); }
+			get { if (_N == 0) return -1; return Convert.ToInt32((double)_Sum / _N); }
 		}
 
 		[Obfuscation(Feature = "renaming")]
