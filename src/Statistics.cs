@@ -66,7 +66,7 @@ namespace Torrimex.Toolkit.Stats {
 						long d = t - _Time;
 						// Ticks are 100 ns, so 10000 ticks make one millisecond; 25,000 ticks
 						// round to 3 ms.
-						long ms = Convert.ToInt64(Math.Round(d / 10000.0, MidpointRounding.AwayFromZero));
+						long ms = Convert.ToInt64(Math.Round(d / (double)TimeSpan.TicksPerMillisecond, MidpointRounding.AwayFromZero));
 						// This nested call re-enters the held lock on the same thread, and its key
 						// never equals TimeTo unless the names are set to match.
 						Log("  since:" + _From, ms);
